@@ -1,0 +1,121 @@
+using Server.Events;
+using System;
+using System.Collections.Generic;
+using System.IO.Ports;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+namespace Server
+{
+    public class BLE : ComPort
+    {
+        public const string BLE_JAVASCRIPT_BAT_FILE = @"C:/RenbeLio/Robotools/Project/Files/Robotools Ble/synodor_ble_service.bat";
+        public const string BLE_FIXED_COMPORT = "COM101";
+        public bool Search_enable;
+
+        private const int ROBOT_GET_CONFIGURATION_BLE_WAIT_TIME = 300;
+
+        public BLE(AutoResetEvent incoming_byte_auto_reset_event) : base(incoming_byte_auto_reset_event)
+        {
+            this.Ports_name = new List<String>();
+            this.Search_enable = false;
+            this.Robot_get_configuration_wait_time = ROBOT_GET_CONFIGURATION_BLE_WAIT_TIME;
+        }
+
+        public override void Incoming_Handler(object sender, SerialDataReceivedEventArgs e)
+        {
+            try
+            {
+                if (this.Search_enable == true)
+                {
+                    this.Ports_name = new List<string>();
+
+                    SerialPort port = sender as SerialPort;
+                    string ascii_in = port.ReadExisting();
+                    // Each read replaces the list, so only names in the latest chunk of bridge
+                    // output are published; a scan reply split across reads keeps only its last
+                    // part.
+                    foreach (string name in ascii_in.Split(',').ToList())
+                    {
+                        try
+                        {
+                            string n = name;
+                            // Entries of five characters or fewer, or containing "??", are
+                            // skipped; duplicates within one reply are kept out here too.
+                            if (n != null && !this.Ports_name.Contains(n) && !n.Contains("??") && n.Count() > 5)
+                            {
+                                this.Ports_name.Add(n);    
+                            }
+                        }
+                        catch (Exception) { }
+                    }
+
+                    this.Ports_name = this.Ports_name.Distinct().ToList();
+                    // ToDictionary would throw on a duplicate key, so the list must already be
+                    // distinct; any failure is passed to Manager.Catch_exception.
+                    Manager.Publish(new ServerSettingEvent() { All_ports = this.Ports_name.ToDictionary(x => x, x => GlobalVariables.ConnectionType.Ble) });
+                }
+                else
+                    base.Incoming_Handler(sender, e);
+            }
+            catch (Exception ex) { Manager.Catch_exception(ex); }
+        }
+
+        public List<String> Start_scan()
+        {
+            try
+            {
+                this.Search_enable = true;
+
+                // Six bytes hold the five ASCII characters of "$SCAN" plus one trailing zero byte,
+                // and all six are written.
+                byte[] bytes = new byte[6];
+                Encoding.ASCII.GetBytes("$SCAN", 0, 5, bytes, 0);
+
+                bool try_open = this.Try_open();
+                bool write = this.Write(bytes, 0, 6);
+
+                // Replies arrive through Incoming_Handler on another thread; the list returned is
+                // whatever arrived during this 2.5 second wait, possibly empty.
+                Thread.Sleep(2500);
+            }
+            catch (Exception ex) { Manager.Catch_exception(ex); }
+            
+            return this.Ports_name;
+        }
+
+        public override List<string> Get_available_port_names(List<string> ports = null)
+        {
+            // Returns an empty list without publishing when no scan list exists.
+            if (this.Ports_name == null)
+                return new List<string>();
+
+            Manager.Publish(new ServerSettingEvent() { All_ports = this.Ports_name.ToDictionary(x => x, x => GlobalVariables.ConnectionType.Ble) });
+
+            return this.Ports_name;
+        }
+
+        public override void Connect(string robot_name)
+        {
+            // Search is turned off first so that bytes after the connect command go to the base
+            // handler instead of being parsed as scan results.
+            this.Search_enable = false;
+            byte[] bytes = Encoding.ASCII.GetBytes("$CONNECT " + robot_name);
+            this.Write(bytes, 0, bytes.Length);
+            Thread.Sleep(50);
+        }
+
+        public void Disconnect()
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes("$DISCONNECT");
+            this.Write(bytes, 0, bytes.Length);
+        }
+
+        public void Terminate()
+        {
+            byte[] bytes = Encoding.ASCII.GetBytes("$TERMINATE");
+            this.Write(bytes, 0, bytes.Length);
+        }
+    }
+}
