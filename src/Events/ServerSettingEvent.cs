@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Server.Events
+{
+    public class ServerSettingEvent
+    {
+        public Dictionary<string, GlobalVariables.ConnectionType> All_ports;
+    }
+}
