@@ -13,6 +13,7 @@ namespace Server
         public const string BLE_JAVASCRIPT_BAT_FILE = @"C:/RenbeLio/Robotools/Project/Files/Robotools Ble/synodor_ble_service.bat";
         public const string BLE_FIXED_COMPORT = "COM101";
         public bool Search_enable;
+        private string Scan_reply;
 
         private const int ROBOT_GET_CONFIGURATION_BLE_WAIT_TIME = 300;
 
@@ -29,13 +30,14 @@ namespace Server
             {
                 if (this.Search_enable == true)
                 {
-                    this.Ports_name = new List<string>();
+                    List<string> ports_name = new List<string>();
 
                     SerialPort port = sender as SerialPort;
-                    string ascii_in = port.ReadExisting();
-                    // Each read replaces the list, so only names in the latest chunk of bridge
-                    // output are published; a scan reply split across reads keeps only its last
-                    // part.
+                    this.Scan_reply += port.ReadExisting();
+                    string ascii_in = this.Scan_reply;
+                    // Each read parses the whole reply since the scan began, so a reply split
+                    // across reads, even inside a name, gives every name; the list is built
+                    // apart and then replaces Ports_name, so readers never see it half filled.
                     foreach (string name in ascii_in.Split(',').ToList())
                     {
                         try
@@ -43,15 +45,15 @@ namespace Server
                             string n = name;
                             // Entries of five characters or fewer, or containing "??", are
                             // skipped; duplicates within one reply are kept out here too.
-                            if (n != null && !this.Ports_name.Contains(n) && !n.Contains("??") && n.Count() > 5)
+                            if (n != null && !ports_name.Contains(n) && !n.Contains("??") && n.Count() > 5)
                             {
-                                this.Ports_name.Add(n);    
+                                ports_name.Add(n);    
                             }
                         }
                         catch (Exception) { }
                     }
 
-                    this.Ports_name = this.Ports_name.Distinct().ToList();
+                    this.Ports_name = ports_name.Distinct().ToList();
                     // ToDictionary would throw on a duplicate key, so the list must already be
                     // distinct; any failure is passed to Manager.Catch_exception.
                     Manager.Publish(new ServerSettingEvent() { All_ports = this.Ports_name.ToDictionary(x => x, x => GlobalVariables.ConnectionType.Ble) });
@@ -67,6 +69,8 @@ namespace Server
             try
             {
                 this.Search_enable = true;
+                this.Scan_reply = "";
+                this.Ports_name = new List<string>();
 
                 // Six bytes hold the five ASCII characters of "$SCAN" plus one trailing zero byte,
                 // and all six are written.
@@ -77,8 +81,10 @@ namespace Server
                 bool write = this.Write(bytes, 0, 6);
 
                 // Replies arrive through Incoming_Handler on another thread; the list returned is
-                // whatever arrived during this 2.5 second wait, possibly empty.
-                Thread.Sleep(2500);
+                // whatever arrived during this 2.5 second wait, possibly empty, and empty without
+                // the wait when the port doesn't open or the command isn't sent.
+                if (try_open && write)
+                    Thread.Sleep(2500);
             }
             catch (Exception ex) { Manager.Catch_exception(ex); }
             

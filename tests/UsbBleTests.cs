@@ -32,10 +32,13 @@ public class UsbBleTests
         using SerialPort bridge = Rig.Plug("COM16");
         BLE ble = new BLE(incoming);
         ble.Update_port_name("/dev/COM16");
-        Task<string> request = Task.Run(() =>
+        Task<string> request = Task.Run(async () =>
         {
             string scan = Rig.Read(bridge, 6);
-            bridge.Write("Robot_A1,Robot_A1,abc,Rob??ot_B,Robot_C2");
+            // The reply comes in two reads, the last name split between them.
+            bridge.Write("Robot_A1,Robot_A1,abc,Rob??ot_B,Robot_");
+            await Task.Delay(300);
+            bridge.Write("C2");
             return scan;
         });
 
@@ -48,6 +51,11 @@ public class UsbBleTests
         Rig.Published = null;
         Assert.Equal(found, ble.Get_available_port_names());
         Assert.Equal(published, Rig.Published);
+
+        // A scan on a port that doesn't open finds nothing.
+        ble.Close();
+        ble.Update_port_name("/dev/COM99");
+        Assert.Empty(ble.Start_scan());
     }
 
     [Fact]
