@@ -90,11 +90,11 @@ namespace Server
             var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity");
             foreach (var queryObj in searcher.Get())
             {
-                if (queryObj["Caption"] != null && queryObj["Caption"].ToString().Contains("Serial Port"))
+                if (queryObj["Caption"] != null && queryObj["Caption"].ToString().Contains("Serial Port") && queryObj["Caption"].ToString().Contains("COM"))
                 {
                     // Takes the text from the last "COM" in the caption, then drops the final
                     // character, so a caption ending "(COM3)" gives "COM3". A caption with "Serial
-                    // Port" but no "COM" makes Substring throw.
+                    // Port" but no "COM" names no port and is skipped.
                     string port_name = queryObj["Caption"].ToString().Substring(queryObj["Caption"].ToString().LastIndexOf("COM"));
                     port_name = port_name.Remove(port_name.Length - 1);
                     PC_comports.Add(port_name);

@@ -35,9 +35,9 @@ namespace Server
             ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\cimv2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\"");
             foreach (ManagementObject queryObj in searcher.Get())
             {
-                // Only devices whose caption contains "STMicro" count; the ClassGuid in the query
-                // selects the Windows Ports device class.
-                if (queryObj["Caption"].ToString().Contains("STMicro"))
+                // Only devices whose caption contains "STMicro" and a "COM" name count; the
+                // ClassGuid in the query selects the Windows Ports device class.
+                if (queryObj["Caption"].ToString().Contains("STMicro") && queryObj["Caption"].ToString().Contains("COM"))
                 {
                     // Takes the caption from its last "COM" and drops the final character, e.g.
                     // "STMicro Virtual COM Port (COM7)" gives "COM7".

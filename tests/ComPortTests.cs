@@ -26,6 +26,7 @@ public class ComPortTests
     {
         Rig.Wmi("Win32_PnPEntity\tCaption=USB Serial Port (COM3)",
                 "Win32_PnPEntity\tCaption=Communications Serial Port (COM4)",
+                "Win32_PnPEntity\tCaption=USB Serial Port",
                 "Win32_PnPEntity\tCaption=HID Keyboard Device",
                 "Win32_PnPEntity\tDeviceID=ROOT\\NO_CAPTION");
         using SerialPort far = Rig.Plug("COM3");

@@ -17,6 +17,7 @@ public class UsbBleTests
     {
         Rig.Wmi("Win32_PnPEntity\t" + PORTS_CLASS + "\tCaption=STMicroelectronics Virtual COM Port (COM7)",
                 "Win32_PnPEntity\t" + PORTS_CLASS + "\tCaption=USB Serial Port (COM8)",
+                "Win32_PnPEntity\t" + PORTS_CLASS + "\tCaption=STMicroelectronics Virtual Port",
                 "Win32_PnPEntity\tClassGuid={88bae032-5a81-49f0-bc3d-a4ff138216d6}\tCaption=STMicroelectronics STLink (COM9)");
 
         Usb usb = new Usb(incoming);
