@@ -460,14 +460,13 @@ namespace Server
             int bytes_to_read;
 
             sw.Start();
-            // Stops at 2000 ms or when no bytes wait. The buffer is fixed at
-            // COM_INCOMING_BUFFER_BYTES_NUMBER_MAX, so more input than that overflows and throws.
-            // Bytes past offset stay zero and the byte count is not returned.
-            while (Serial_port.BytesToRead > 0 && sw.ElapsedMilliseconds < Timeout)
+            // Stops at 2000 ms, when no bytes wait or when the buffer is full. The buffer is fixed
+            // at COM_INCOMING_BUFFER_BYTES_NUMBER_MAX, so more input than that waits for the next
+            // read. Bytes past offset stay zero and the byte count is not returned.
+            while (Serial_port.BytesToRead > 0 && offset < tmp_buffer.Length && sw.ElapsedMilliseconds < Timeout)
             {
-                bytes_to_read = Serial_port.BytesToRead;
-                Serial_port.Read(tmp_buffer, offset, bytes_to_read);
-                offset += bytes_to_read;
+                bytes_to_read = Math.Min(Serial_port.BytesToRead, tmp_buffer.Length - offset);
+                offset += Serial_port.Read(tmp_buffer, offset, bytes_to_read);
             }
             sw.Restart();
             sw.Stop();

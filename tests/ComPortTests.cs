@@ -108,6 +108,22 @@ public class ComPortTests
     }
 
     [Fact]
+    public void Read_all_takes_what_fits_and_leaves_the_rest_waiting()
+    {
+        ComPort port = Open_port("COM18", out SerialPort far);
+        using (far)
+        {
+            // A caller that reads the port itself instead of the ring buffer.
+            port.Serial_port.DataReceived -= port.Incoming_Handler;
+            far.Write(new string('x', 300));
+            Assert.True(Rig.Until(() => port.Bytes_to_read() == 300));
+
+            Assert.DoesNotContain((byte)0, port.Read_all());
+            Assert.Equal(300 - ComPort.COM_INCOMING_BUFFER_BYTES_NUMBER_MAX, port.Bytes_to_read());
+        }
+    }
+
+    [Fact]
     public void A_locked_port_leaves_the_published_list()
     {
         Rig.Wmi();
