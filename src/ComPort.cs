@@ -152,16 +152,15 @@ namespace Server
                 if (eventType == EventType.Insertion && ports_added.Count != 0)
                 {
                     dirty = true;
-                    // Only the first added or removed name is applied per event; any others are
-                    // picked up only as far as the re-init below refreshes All_ports.
-                    Ports_name.Add(ports_added[0]);
+                    // Every added or removed name is applied, since the re-init below refreshes
+                    // All_ports and later events see no difference for them.
+                    Ports_name.AddRange(ports_added);
                     Ports_name = Ports_name.Distinct().ToList();
                 }
                 else if (eventType == EventType.Removal && ports_removed.Count != 0)
                 {
                     dirty = true;
-                    if (Ports_name.Contains(ports_removed[0]))
-                        Ports_name.Remove(ports_removed[0]);
+                    Ports_name.RemoveAll(port => ports_removed.Contains(port));
                 }
 
                 if (dirty)
