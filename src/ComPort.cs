@@ -168,7 +168,10 @@ namespace Server
                     Available_ports_init();
                 }
             }
-            catch { }
+            catch (Exception err)
+            {
+                Manager.Catch_exception(err);
+            }
         }
 
         public override List<string> Get_available_port_names(List<string> ports = null)
