@@ -25,7 +25,7 @@ namespace Server
         static ManagementEventWatcher docking;
 
         private const Parity PARITY = Parity.None;
-        private const byte DATA_BYTES = 8;
+        private const byte DATA_BITS = 8;
         private const StopBits STOP_BIT = StopBits.One;
         private const Handshake HAND_SHAKE = Handshake.None;
         private const bool DTR_ENABLE = false;
@@ -45,11 +45,11 @@ namespace Server
             Serial_port = new SerialPort();
             // set default parameters
             Serial_port.Parity = PARITY;
-            Serial_port.DataBits = DATA_BYTES;
+            Serial_port.DataBits = DATA_BITS;
             Serial_port.StopBits = STOP_BIT;
             Serial_port.Handshake = HAND_SHAKE;
             Serial_port.DtrEnable = DTR_ENABLE;
-            Serial_port.WriteTimeout = (int)WRITE_TIMEOUT;
+            Serial_port.WriteTimeout = WRITE_TIMEOUT;
             // WriteTimeout is 500 only while the constructor probes ports, then is set back to
             // WRITE_TIMEOUT.
             Serial_port.WriteTimeout = 500;
@@ -297,10 +297,6 @@ namespace Server
                     i++;
                     Manager.Catch_exception(err);
                 }
-                finally
-                {
-
-                }
             }
             return false;
         }
@@ -326,9 +322,6 @@ namespace Server
             catch (Exception err)
             {
                 Manager.Catch_exception(err);
-            }
-            finally
-            {
             }
             return false;
         }
