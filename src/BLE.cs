@@ -34,20 +34,18 @@ namespace Server
 
                     SerialPort port = sender as SerialPort;
                     this.Scan_reply += port.ReadExisting();
-                    string ascii_in = this.Scan_reply;
                     // Each read parses the whole reply since the scan began, so a reply split
                     // across reads, even inside a name, gives every name; the list is built
                     // apart and then replaces Ports_name, so readers never see it half filled.
-                    foreach (string name in ascii_in.Split(',').ToList())
+                    foreach (string name in this.Scan_reply.Split(','))
                     {
                         try
                         {
-                            string n = name;
                             // Entries of five characters or fewer, or containing "??", are
                             // skipped; duplicates within one reply are kept out here too.
-                            if (n != null && !ports_name.Contains(n) && !n.Contains("??") && n.Count() > 5)
+                            if (name != null && !ports_name.Contains(name) && !name.Contains("??") && name.Length > 5)
                             {
-                                ports_name.Add(n);    
+                                ports_name.Add(name);
                             }
                         }
                         catch (Exception) { }
@@ -78,7 +76,7 @@ namespace Server
                 Encoding.ASCII.GetBytes("$SCAN", 0, 5, bytes, 0);
 
                 bool try_open = this.Try_open();
-                bool write = this.Write(bytes, 0, 6);
+                bool write = this.Write(bytes, 0, bytes.Length);
 
                 // Replies arrive through Incoming_Handler on another thread; the list returned is
                 // whatever arrived during this 2.5 second wait, possibly empty, and empty without
