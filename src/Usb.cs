@@ -23,7 +23,7 @@ namespace Server
             string res = "";
             foreach (string name in this.Ports_name)
             {
-                res = (res + (name + ", "));
+                res += name + ", ";
             }
 
             Manager.Add_line_to_log_file("Available USB Devices", res);
